@@ -21,7 +21,7 @@ ForkVersion Describe((Version Number, string Folder) release) => new()
 
 app.MapGet("/launcher/latest", () => new LauncherVersion {Major = launcher.Major, Minor = launcher.Minor, Patch = launcher.Build});
 app.MapGet("/fork/versions", (bool beta) => Releases(beta).Select(Describe));
-app.MapGet("/fork/latest", (bool beta) => Releases(beta).Select(Describe).LastOrDefault());
+app.MapGet("/fork/latest", (bool beta) => Releases(beta).TakeLast(1).Select(Describe).FirstOrDefault());
 // md5 names the installed files; the stand-in always sends the whole release.
 app.MapGet("/fork/download", (string md5, bool beta) =>
 {
