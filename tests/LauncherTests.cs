@@ -66,6 +66,7 @@ public class LauncherTests
     public void FirstInstallThenUpToDate()
     {
         var api = Api("1.0.0", "1.0.0.0", "1.2.0.1");
+        Directory.CreateDirectory(Path.Combine(api.Releases, "1.0.0.0", "lang"));
         var output = Launch(api);
         Assert.Equal("Startup WebRetrieval VersionCheck ForkUpdate ForkStart Exit", States(output));
         Assert.Contains("Download: 100%", output);

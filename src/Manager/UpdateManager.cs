@@ -102,8 +102,9 @@ public class UpdateManager
                 if (!zipFile.Exists)
                     throw new Exception("Downloaded File does not exist: " + zipFile.FullName);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Logger.Log(e.Message + "\n" + e.StackTrace);
                 await ApplicationManager.Instance.StartFork();
                 return;
             }
@@ -124,7 +125,7 @@ public class UpdateManager
 
                         var nDepth = zipEntry.FullName.LastIndexOf("/", StringComparison.Ordinal);
                         if (nDepth > 0) new DirectoryInfo(Path.Combine(binPath, zipEntry.FullName.Substring(0, nDepth))).Create();
-                        zipEntry.ExtractToFile(destination, true);
+                        if (zipEntry.Name.Length > 0) zipEntry.ExtractToFile(destination, true);
 
                         installed++;
                         installProgress?.Report(installed * 100.0 / files);
