@@ -4,7 +4,6 @@ using ForkLauncher.Logic.Controller;
 using ForkLauncher.Logic.Helper;
 using ForkLauncher.Logic.Model;
 using Newtonsoft.Json;
-using FileAccess = System.IO.FileAccess;
 
 namespace ForkLauncher.Logic.Manager;
 
