@@ -122,8 +122,8 @@ public class UpdateManager
                         if (!destination.StartsWith(binRoot, StringComparison.OrdinalIgnoreCase))
                             throw new IOException("Archive entry points outside of the target directory: " + zipEntry.FullName);
 
-                        var nDepth = zipEntry.FullName.LastIndexOf("/", StringComparison.Ordinal);
-                        if (nDepth > 0) new DirectoryInfo(Path.Combine(binPath, zipEntry.FullName.Substring(0, nDepth))).Create();
+                        var lastSlash = zipEntry.FullName.LastIndexOf("/", StringComparison.Ordinal);
+                        if (lastSlash > 0) new DirectoryInfo(Path.Combine(binPath, zipEntry.FullName.Substring(0, lastSlash))).Create();
                         if (zipEntry.Name.Length > 0) zipEntry.ExtractToFile(destination, true);
 
                         installed++;
